@@ -148,7 +148,13 @@ namespace CachePage
 
                 {
 
-                    Guid guid = Guid.NewGuid();
+                    // Load and Save both ask: the fresh key is kept so that the state is saved under the GUID the client gets
+
+                    if (string.IsNullOrEmpty(_pageGuidKey))
+
+                        _pageGuidKey = Guid.NewGuid().ToString();
+
+                    Guid guid = new Guid(_pageGuidKey);
 
 
 

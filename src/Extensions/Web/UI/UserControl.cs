@@ -180,6 +180,7 @@ namespace Extensions.Web.UI
             else if (this.Page.PageAdapter is CachePage.PageStateAdapter)
             {
                 string _GuidKey = Guid.NewGuid().ToString();
+                this.ViewState["__VIEWSTATEGUID"] = _GuidKey;
 
                 var _PageStateAdapter = (CachePage.PageStateAdapter)this.Page.PageAdapter;
                 _PageStateAdapter.SetDefaultGuidKey(_GuidKey);
