@@ -74,9 +74,7 @@ public sealed class Browser(Site site)
 
     public string PostBack(string path, string page, params (string Name, string Value)[] fields)
     {
-        var form = new Dictionary<string, string>();
-        foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-            form[hidden.Groups[1].Value] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+        var form = Hidden(page);
         foreach (var field in fields)
             form[field.Name] = field.Value;
         return Read(client.PostAsync(site.Root + path, new FormUrlEncodedContent(form)));
@@ -90,8 +88,15 @@ public sealed class Browser(Site site)
         return body;
     }
 
-    public static string Field(string page, string name) =>
-        Regex.Match(page, $"name=\"{Regex.Escape(name)}\" id=\"[^\"]*\" value=\"([^\"]*)\"").Groups[1].Value;
+    static Dictionary<string, string> Hidden(string page)
+    {
+        var fields = new Dictionary<string, string>();
+        foreach (Match hidden in Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+            fields[hidden.Groups[1].Value] = WebUtility.HtmlDecode(hidden.Groups[2].Value);
+        return fields;
+    }
+
+    public static string Field(string page, string name) => Hidden(page).GetValueOrDefault(name, "");
 
     public static string Text(string page, string id) => Regex.Match(page, $"id=\"{id}\">([^<]*)<").Groups[1].Value;
 }
