@@ -67,4 +67,16 @@ public class UserControlTests(Site site)
         Assert.Empty(Notes(page));
         Assert.Equal($"{log + 3}", Browser.Text(page, "list_logLines"));
     }
+
+    [Fact]
+    public void HeldWritesGiveBackTheirConnections()
+    {
+        // each Clear writes through two data sources: 60 of them take more than a pool's 100 connections
+        var browser = new Browser(site);
+        string page = browser.Get("/data/Notes.aspx");
+        int log = int.Parse(Browser.Text(page, "list_logLines"));
+        for (int clear = 0; clear < 60; clear++)
+            browser.PostBack("/data/Notes.aspx", page, ("clear", "Clear"));
+        Assert.Equal($"{log + 60}", Browser.Text(browser.Get("/data/Notes.aspx"), "list_logLines"));
+    }
 }

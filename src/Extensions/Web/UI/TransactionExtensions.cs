@@ -53,6 +53,7 @@ namespace Extensions.Web.UI
             }
             foreach (DbTransaction transaction in DbTransactionCollection)
             {
+                DbConnection connection = transaction.Connection;
                 if (IsError)
                 {
                     transaction.Rollback();
@@ -61,6 +62,7 @@ namespace Extensions.Web.UI
                 {
                     transaction.Commit();
                 }
+                connection.Close();
             }
 
             if (IsError && exception != null)
