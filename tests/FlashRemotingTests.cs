@@ -40,5 +40,8 @@ public class FlashRemotingTests(Site site)
         var unheard = Call(("method", "SendEvent"), ("remoteId", remoteId), ("name", "nothing"), ("step", "5"), ("child$text", "ho"));
         Assert.Equal("hi", unheard["child$value"]);
         Assert.Equal("0", unheard["count"]);
+
+        // grow adds a control beside the child while the children are walked; its listener still runs once
+        Assert.Equal("hi+", Call(("method", "SendEvent"), ("remoteId", remoteId), ("name", "child$grow"))["child$value"]);
     }
 }

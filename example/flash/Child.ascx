@@ -4,11 +4,18 @@
     {
         ViewState["value"] = "new";
         Listen["rename"].Listen += Rename;
+        Listen["grow"].Listen += Grow;
     }
 
-    void Rename(FlashEventArgs e)
+    public void Rename(FlashEventArgs e)
     {
         ViewState["value"] = e.Value["text"];
+    }
+
+    void Grow(FlashEventArgs e)
+    {
+        ViewState["value"] = ViewState["value"] + "+";
+        Parent.Controls.Add(new LiteralControl((string)ViewState["value"]));
     }
 
     protected override void OnRender(FlashEventArgs e)

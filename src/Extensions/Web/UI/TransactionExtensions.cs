@@ -35,12 +35,12 @@ namespace Extensions.Web.UI
             foreach (DbCommand command in _dbCommand)
             {
                 DbConnection connection = command.Connection;
-                connection.Open();
-                DbTransaction transaction = connection.BeginTransaction();
-                command.Transaction = transaction;
-                DbTransactionCollection.Add(transaction);
                 try
                 {
+                    connection.Open();
+                    DbTransaction transaction = connection.BeginTransaction();
+                    command.Transaction = transaction;
+                    DbTransactionCollection.Add(transaction);
                     ReplaceNullValues(command);
                     command.ExecuteNonQuery();
                 }

@@ -97,7 +97,7 @@ namespace Flash.Web.UI
 
                             foreach (string methodName in methodNames)
                             {
-                                MethodInfo method = _control.GetType().GetMethod(methodName, BindingFlags.NonPublic | BindingFlags.Instance);
+                                MethodInfo method = _control.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 
                                 if (method != null)
                                 {
@@ -253,37 +253,30 @@ namespace Flash.Web.UI
 
         protected void ChildControlListen(System.Web.UI.Control control, string name, Dictionary<string, object> value)
         {
-            try
+            foreach (Control child_control in new System.Collections.ArrayList(control.Controls))
             {
-                foreach (Control child_control in control.Controls)
+                ChildControlListen(child_control, name, value);
+                if (child_control is UserControl)
                 {
-                    ChildControlListen(child_control, name, value);
-                    if (child_control is UserControl)
+                    UserControl flashChildControl = (UserControl)child_control;
+                    if (flashChildControl.RemoteID == RemoteID)
                     {
-                        UserControl flashChildControl = (UserControl)child_control;
-                        if (flashChildControl.RemoteID == RemoteID)
+                        FlashEventArgs e = new FlashEventArgs(flashChildControl, name, value);
+                        switch (name)
                         {
-                            FlashEventArgs e = new FlashEventArgs(flashChildControl, name, value);
-                            switch (name)
-                            {
-                                case FlashRemoting.Create:
-                                    flashChildControl.Listen = new FlashListenCollection(flashChildControl);
-                                    flashChildControl.Create(e);
-                                    break;
-                                default:
-                                    if (flashChildControl.Listen != null && flashChildControl.Listen.Contains(name))
-                                    {
-                                        flashChildControl.Listen.GetListen(name).ExecuteListen(e);
-                                    }
-                                    break;
-                            }
+                            case FlashRemoting.Create:
+                                flashChildControl.Listen = new FlashListenCollection(flashChildControl);
+                                flashChildControl.Create(e);
+                                break;
+                            default:
+                                if (flashChildControl.Listen != null && flashChildControl.Listen.Contains(name))
+                                {
+                                    flashChildControl.Listen.GetListen(name).ExecuteListen(e);
+                                }
+                                break;
                         }
                     }
                 }
-            }
-            catch (InvalidOperationException)
-            {
-                ChildControlListen(control, name, value);
             }
         }
 
