@@ -29,7 +29,7 @@ namespace CachePage
 
         {
 
-            if (CachePageAdapterCheckpoint())
+            if (UseCachePageAdapter())
 
                 return new GuidCachePageStatePersister(this.Page, defaultGuidKey);
 
@@ -49,7 +49,7 @@ namespace CachePage
 
         }
 
-        private Boolean CachePageAdapterCheckpoint()
+        private Boolean UseCachePageAdapter()
 
         {
 
