@@ -86,8 +86,7 @@ namespace Flash.Web.UI
             {
                 if (savedState != null)
                 {
-                    Pair[] pairs = savedState;
-                    foreach (Pair pair in pairs)
+                    foreach (Pair pair in savedState)
                     {
                         if (pair.Second != null)
                         {
@@ -457,7 +456,8 @@ namespace Flash.Web.UI
         {
             if (savedState != null)
             {
-                MethodInfo info = control.GetType().GetMethod("LoadViewState", BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(object) }, null); info.Invoke(control, new object[] { savedState });
+                MethodInfo info = control.GetType().GetMethod("LoadViewState", BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(object) }, null);
+                info.Invoke(control, new object[] { savedState });
             }
         }
 
